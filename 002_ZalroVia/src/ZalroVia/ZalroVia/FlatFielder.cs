@@ -201,7 +201,7 @@ namespace FlatFielderComUtility
                 {
                     connectToDevice();
                     bool ret = false;
-                    if (!motorized)
+                    if (motorized)
                     {
                         ret= FF.IsCoverOpen;
                     }
