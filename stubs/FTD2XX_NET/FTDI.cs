@@ -74,6 +74,11 @@ namespace FTD2XX_NET
 		private static List<Device> devices;
 		private Device open;
 
+		private FT_STATUS Opened
+		{
+			get { return open == null ? FT_STATUS.FT_DEVICE_NOT_OPENED : FT_STATUS.FT_OK; }
+		}
+
 		private static List<Device> Devices
 		{
 			get
@@ -131,7 +136,7 @@ namespace FTD2XX_NET
 		public FT_STATUS GetCOMPort(out string ComPortName)
 		{
 			ComPortName = open == null ? string.Empty : open.ComPort;
-			return open == null ? FT_STATUS.FT_DEVICE_NOT_OPENED : FT_STATUS.FT_OK;
+			return Opened;
 		}
 
 		public FT_STATUS ReadFT232REEPROM(FT232R_EEPROM_STRUCTURE ee232r)
@@ -158,27 +163,27 @@ namespace FTD2XX_NET
 
 		public FT_STATUS SetBaudRate(uint BaudRate)
 		{
-			return open == null ? FT_STATUS.FT_DEVICE_NOT_OPENED : FT_STATUS.FT_OK;
+			return Opened;
 		}
 
 		public FT_STATUS SetDataCharacteristics(byte DataBits, byte StopBits, byte Parity)
 		{
-			return open == null ? FT_STATUS.FT_DEVICE_NOT_OPENED : FT_STATUS.FT_OK;
+			return Opened;
 		}
 
 		public FT_STATUS SetFlowControl(ushort FlowControl, byte Xon, byte Xoff)
 		{
-			return open == null ? FT_STATUS.FT_DEVICE_NOT_OPENED : FT_STATUS.FT_OK;
+			return Opened;
 		}
 
 		public FT_STATUS SetTimeouts(uint ReadTimeout, uint WriteTimeout)
 		{
-			return open == null ? FT_STATUS.FT_DEVICE_NOT_OPENED : FT_STATUS.FT_OK;
+			return Opened;
 		}
 
 		public FT_STATUS SetBitMode(byte Mask, byte BitMode)
 		{
-			return open == null ? FT_STATUS.FT_DEVICE_NOT_OPENED : FT_STATUS.FT_OK;
+			return Opened;
 		}
 
 		public FT_STATUS GetRxBytesAvailable(ref uint RxQueue)
