@@ -72,6 +72,8 @@ namespace RalvaLix
 				// Hook up timer events
 				rxdDataTimer.Enabled = false;
 				rxdDataTimer.Elapsed += new System.Timers.ElapsedEventHandler(rxdDataTimer_Tick);
+				serialPort1.DataReceived += new SerialDataReceivedEventHandler(serialPort1_DataReceived);
+				initSerialPort();
 
 				// get FF library version
 				this.aALibVersion = String.Format("Version {0}", System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using FlatFielderComUtility;
 using Xunit;
 
@@ -10,7 +11,12 @@ namespace FlatFieldTests
     public class FlatFielderTests
     {
         [ModuleInitializer]
-        internal static void AttachDevices() => Environment.SetEnvironmentVariable("FTD2XX_DEVICES", "COM5=99,COM6=19,COM7=42,COM8=");
+        internal static void AttachDevices()
+        {
+            Environment.SetEnvironmentVariable("FTD2XX_DEVICES", "COM5=99,COM6=19,COM7=42,COM8=");
+            // The library waits 50 ms for an answer that comes on a thread-pool thread: keep the test runner from starving the pool.
+            ThreadPool.SetMinThreads(16, 16);
+        }
 
         private static iFlatFielder On(string port) => new FlatFielder { ComPort = port };
 
