@@ -15,7 +15,6 @@ namespace FTD2XX_NET
 		public enum FT_STATUS
 		{
 			FT_OK,
-			FT_INVALID_HANDLE,
 			FT_DEVICE_NOT_FOUND,
 			FT_DEVICE_NOT_OPENED,
 			FT_OTHER_ERROR
@@ -225,7 +224,7 @@ namespace FTD2XX_NET
 			{
 				return FT_STATUS.FT_OK;
 			}
-			bool motorized = open.ProductId == "99" || open.ProductId == "98";
+			bool motorized = open.Cover != '0';
 			string value = "000";
 			switch (cmd[1])
 			{
