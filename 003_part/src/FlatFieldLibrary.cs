@@ -246,7 +246,7 @@ namespace RalvaLix
 				int val = 0;
 
 				getXLResponse("V");
-				int.TryParse(dACResponse.Substring(3, dACResponse.Length - 3), out val);
+				int.TryParse(dACResponse.Length > 3 ? dACResponse.Substring(3, dACResponse.Length - 3) : string.Empty, out val);
 				if (val != 0)
 				{
 					isLightOn_XL = true;
@@ -266,7 +266,7 @@ namespace RalvaLix
 				int val = 0;
 
 				getXLResponse("V");
-				int.TryParse(dACResponse.Substring(3, dACResponse.Length - 3), out val);
+				int.TryParse(dACResponse.Length > 3 ? dACResponse.Substring(3, dACResponse.Length - 3) : string.Empty, out val);
 				xLValue = val;
 				return xLValue;
 			}
@@ -970,6 +970,10 @@ namespace RalvaLix
 			if (!rxdDataTimerTimeoutFlag)
 			{
 				dACResponse = (strbuf.ToString()).Substring(0, strbuf.Length - 1);
+			}
+			else
+			{
+				dACResponse = string.Empty;
 			}
 			rxdDataFlag = false;
 			strbuf.Remove(0, strbuf.Length);

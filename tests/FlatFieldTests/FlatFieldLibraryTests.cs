@@ -11,12 +11,12 @@ namespace FlatFieldTests
     [Collection("Devices")]
     public class FlatFieldLibraryTests
     {
-        private static Process SerialPort(string name, string program)
+        private static Process SerialPort(string name, string program, string address = "EXEC:")
         {
             Directory.SetCurrentDirectory(AACmdTests.NewFolder());
             var start = new ProcessStartInfo("socat") { RedirectStandardError = true };
             start.ArgumentList.Add("pty,link=" + name + ",raw,echo=0");
-            start.ArgumentList.Add("EXEC:" + program);
+            start.ArgumentList.Add(address + program);
             var socat = Process.Start(start);
             for (int i = 0; i < 100 && !File.Exists(name); i++) Thread.Sleep(50);
             return socat;
@@ -39,6 +39,28 @@ namespace FlatFieldTests
                 library.TurnOn_XL();
                 Assert.Equal(1000, library.XLValue);
                 library.TurnOff_XL();
+                Assert.False(library.IsLightOn_XL);
+                Assert.Equal(0, library.XLValue);
+            }
+            finally
+            {
+                xl.Kill(true);
+            }
+        }
+
+        [Fact]
+        public void XLThatStopsAnsweringIsNotReportedOn()
+        {
+            // dd lets only the probe, one setting and one question through; the next question goes unanswered.
+            using var xl = SerialPort("COM7", "dd bs=1 count=16 status=none | dotnet " + Path.Combine(AppContext.BaseDirectory, "FlatManXL.dll") + "; sleep 30", "SYSTEM:");
+            var library = new FlatFieldLibrary();
+            try
+            {
+                Assert.Equal("Flat-Man XL stand-in ready", xl.StandardError.ReadLine());
+                Assert.True(library.ConnectToXL("7"));
+                library.Brightness_XL = 128;
+                library.TurnOn_XL();
+                Assert.Equal(576, library.XLValue);
                 Assert.False(library.IsLightOn_XL);
                 Assert.Equal(0, library.XLValue);
             }
