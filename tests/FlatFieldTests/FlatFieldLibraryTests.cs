@@ -11,12 +11,12 @@ namespace FlatFieldTests
     [Collection("Devices")]
     public class FlatFieldLibraryTests
     {
-        private static Process SerialPort(string name, string program, string address = "EXEC:")
+        private static Process SerialPort(string name, string program)
         {
             Directory.SetCurrentDirectory(AACmdTests.NewFolder());
             var start = new ProcessStartInfo("socat") { RedirectStandardError = true };
             start.ArgumentList.Add("pty,link=" + name + ",raw,echo=0");
-            start.ArgumentList.Add(address + program);
+            start.ArgumentList.Add("SYSTEM:" + program);
             var socat = Process.Start(start);
             for (int i = 0; i < 100 && !File.Exists(name); i++) Thread.Sleep(50);
             return socat;
@@ -52,7 +52,7 @@ namespace FlatFieldTests
         public void XLThatStopsAnsweringIsNotReportedOn()
         {
             // dd lets only the probe, one setting and one question through; the next question goes unanswered.
-            using var xl = SerialPort("COM7", "dd bs=1 count=16 status=none | dotnet " + Path.Combine(AppContext.BaseDirectory, "FlatManXL.dll") + "; sleep 30", "SYSTEM:");
+            using var xl = SerialPort("COM7", "dd bs=1 count=16 status=none | dotnet " + Path.Combine(AppContext.BaseDirectory, "FlatManXL.dll") + "; sleep 30");
             var library = new FlatFieldLibrary();
             try
             {
