@@ -53,9 +53,9 @@ namespace RalvaLix
             int comPortNo = 0;
             int connectAttempts = 0;
             var connected = false;
-            int i3 = 0;
-            var b1 = int.TryParse(args[0], out comPortNo);
-            if (b1) { strPort = args[0]; }
+            int i = 0;
+            var isPortNumber = int.TryParse(args[0], out comPortNo);
+            if (isPortNumber) { strPort = args[0]; }
             else if (args[0].ToUpper() == "A")
                 {
                 try
@@ -150,7 +150,7 @@ namespace RalvaLix
                 }
             try
                 {
-                for (i3 = 0; i3 < 5; i3++)
+                for (i = 0; i < 5; i++)
                     {
                     connected = theFlatDevice.ConnectOnPort(theFlatDevice.DevIndex);
 
