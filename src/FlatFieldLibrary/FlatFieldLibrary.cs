@@ -830,7 +830,7 @@ namespace RalvaLix
 		public bool isFFHere()
 		{
 			FTDI.FT_STATUS status = FTDI.FT_STATUS.FT_OK;
-			bool timedOut = false;
+			bool isFFConnected = false;
 
 			try
 			{
@@ -843,9 +843,9 @@ namespace RalvaLix
 			if ((rxdString != string.Empty) && (rxdString.Substring(0, 2) == "*P") &&
 				(status == FTDI.FT_STATUS.FT_OK))
 			{
-				timedOut = true;
+				isFFConnected = true;
 			}
-			return timedOut;  // should be true
+			return isFFConnected;  // should be true
 		}
 		private FTDI.FT_STATUS parseRxdString(string rxdStr)
 		{
