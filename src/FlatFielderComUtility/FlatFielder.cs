@@ -335,7 +335,7 @@ namespace FlatFielderComUtility
         {
             Properties.Settings1.Default.Reload();
             string port = Properties.Settings1.Default.ComPort;
-            FF.popAADevListUsing(false);
+            FF.popAADevListUsing(DESCR);
             if (FF.AaDevices != null && FF.AaDevices.Count > 0)
             {
                 bool devFound = false;
